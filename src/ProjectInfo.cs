@@ -3,7 +3,6 @@ using System.Collections;
 using System.Text;
 
 using QuanoDor.Controls.Diags;
-using QuanoDor.Controls.Forms;
 using Sony.Vegas;
 using System.IO;
 using System.Windows.Forms;

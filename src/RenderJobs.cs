@@ -327,8 +327,8 @@ namespace QuanoDor.SoltaDor
                 
 				/// find the template
 				///
-				RenderTemplate template1 = 
-					VegasInfo.ProjectInfo.FindTemplate(renderPlugIn, template).RenderTemplate;
+				VegasTemplate vegasTemplate = VegasInfo.ProjectInfo.FindTemplate(renderPlugIn, template);
+				RenderTemplate template1 = vegasTemplate == null ? null : vegasTemplate.RenderTemplate;
 				if (template1 == null) 
 				{
 					job.RowError = "Template '" + template + "' not found";
@@ -427,10 +427,10 @@ namespace QuanoDor.SoltaDor
 					///
 					if (output.IndexOf(REPLACE_AUTO) >= 0)
 					{
-						if (selection1.Type == VegasSelectionType.Selection
+						if (selection1.Type == VegasSelectionType.EntireProject
 							|| selection1.Type == VegasSelectionType.TimeSelection)
 						{
-							// Selections and time selections get "*" plus the renderer extension
+							// The entire project and time selections get "*" plus the renderer extension
 							// with the leading "*" removed; other selection types also get "_<t>"
 							// so named regions or markers don't collide. A FileExtension of
 							// "*.mp3" turns "<auto>" into "*.mp3", which later becomes
@@ -811,13 +811,13 @@ namespace QuanoDor.SoltaDor
 				// 20–40, then a 10 s remainder from 40.
 				for (; start + interval < VegasInfo.Vegas.Project.Length; start += interval) 
 				{
-					selections.Add(new VegasSelection(start, start + interval, 
+					selections.Add(new VegasSelection(start, interval, 
 						Convert.ToString(selections.Count - 1)));
 				}
 				if (start < VegasInfo.Vegas.Project.Length) 
 				{
 					// The remainder slice is made from a start and a length; the full slices above
-					// are given a start, an end and a name.
+					// are given a start, a length and a name.
 					selections.Add(new VegasSelection(start, VegasInfo.Vegas.Project.Length - start));
 				}
 				return selections.ToArray(typeof(VegasSelection)) as VegasSelection[];

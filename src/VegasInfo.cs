@@ -41,6 +41,15 @@ namespace QuanoDor.SoltaDor
         }
 
         /// <summary>
+        /// The editor's title, which its dialogs carry.
+        /// </summary>
+        /// <value>"Sony Vegas " and the editor's version.</value>
+        public static string Title
+        {
+            get { return "Sony Vegas " + vegas.Version; }
+        }
+
+        /// <summary>
         /// Name of script file.
         /// </summary>
         /// <value>Path to script file.</value>
