@@ -691,7 +691,7 @@ namespace QuanoDor.SoltaDor
             if (validChars.IndexOf(e.KeyChar) >= 0)
             {
                 // Only allow one decimal point.
-                if ((e.KeyChar == '.') & ( this.popupBox.SelectedText.IndexOf('.')==0) & (this.Text.IndexOf('.') >= 0))
+                if ((e.KeyChar == '.') & ( this.popupBox.SelectedText.IndexOf('.') < 0) & (this.Text.IndexOf('.') >= 0))
                 {
                     e.Handled = true;
                     return;

@@ -107,8 +107,19 @@ namespace Sony.Vegas
 		internal string Preset { get { return preset; } }
 		internal string Name { get { return generator != null ? generator.Name : Path.GetFileNameWithoutExtension(filePath); } }
 
-		/// <summary>The takes in the project that use this media.</summary>
-		public int UseCount { get { return Uses().Count; } }
+		/// <summary>The takes in the project that use this media, and its subclips.</summary>
+		public int UseCount
+		{
+			get
+			{
+				int count = Uses().Count;
+				if(project != null)
+					foreach(Media item in project.MediaPool)
+						if(item is Subclip && ((Subclip)item).ParentMedia == this)
+							count++;
+				return count;
+			}
+		}
 
 		public bool IsValid() { return project != null; }
 		public bool IsGenerated() { return generator != null; }
