@@ -796,7 +796,7 @@ namespace QuanoDor.SoltaDor
 				newRow.IncludeMarkers = (bool)row["IncludeMarkers"];
 				newRow.StretchVideo = (bool)row["StretchVideo"];
 				if((bool)row["InsertLeader"])
-					newRow.Leader = "Sony Solid Color<Black> | "+(string)row["LeaderLength"]+".0";
+					newRow.Leader = "Sony Solid Color<Black> | "+Convert.ToString(row["LeaderLength"])+".0";
 				else
 					newRow.Leader = "";
 				newRow.Trailer = newRow.Leader;

@@ -213,6 +213,8 @@ namespace QuanoDor.SoltaDor
 						// The handler is removed with a new delegate instance; delegate equality
 						// lets this remove the handler added above.
 						jobQueue.Changed -= new FileSystemEventHandler(JobsChanged);
+						// Another writer changed the queue file, so its jobs are read in.
+						if (changed) jobQueue.ReadQueue();
 					}
 					else 
 					{
