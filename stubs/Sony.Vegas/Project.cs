@@ -80,7 +80,7 @@ namespace Sony.Vegas
 		public Markers CDTracks;
 		public Markers CommandMarkers;
 
-		public Project()
+		internal Project()
 		{
 			video = new ProjectVideoProperties(this);
 			tracks = new Tracks(this);

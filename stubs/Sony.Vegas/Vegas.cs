@@ -41,7 +41,7 @@ namespace Sony.Vegas
 		private string name;
 		public string Name { get { return name; } }
 
-		public RenderTemplate(string name)
+		internal RenderTemplate(string name)
 		{
 			this.name = name;
 		}
@@ -53,12 +53,11 @@ namespace Sony.Vegas
 		private string fileExtension;
 		private List<RenderTemplate> templates = new List<RenderTemplate>();
 
-		public string Name { get { return name; } }
 		/// <summary>The file filter, such as "*.avi".</summary>
 		public string FileExtension { get { return fileExtension; } }
 		public List<RenderTemplate> Templates { get { return templates; } }
 
-		public Renderer(string name, string fileExtension, params string[] templateNames)
+		internal Renderer(string name, string fileExtension, params string[] templateNames)
 		{
 			this.name = name;
 			this.fileExtension = fileExtension;
