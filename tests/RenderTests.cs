@@ -298,5 +298,35 @@ namespace QuanoDor.SoltaDor.Tests
 			Assert.True(File.Exists(InFolder("late.avi")));
 			Assert.Equal(0, new JobQueue(file).QueueLength);
 		}
+
+		[Fact]
+		public void EditorDialogDuringARenderIsAnswered()
+		{
+			string source = SaveProject("film.veg", 10);
+			StringWriter trace = new StringWriter();
+			System.Diagnostics.TextWriterTraceListener listener = new System.Diagnostics.TextWriterTraceListener(trace);
+			System.Diagnostics.Trace.Listeners.Add(listener);
+			try
+			{
+				RunWith(r => r.RenderEvent += delegate(object sender, RenderEventArgs e)
+				{
+					if (e.Message != "Rendering 0%") return;
+					// Shown modally while the render runs, as the editor's dialogs are.
+					System.Windows.Forms.Form dialog = new System.Windows.Forms.Form();
+					dialog.Text = "Sony Vegas 5.0";
+					System.Windows.Forms.Timer close = new System.Windows.Forms.Timer();
+					close.Interval = 1000;
+					close.Tick += delegate { close.Stop(); dialog.Close(); };
+					close.Start();
+					dialog.ShowDialog();
+				}, Job(source, "x.avi", Avi, "NTSC DV", "Entire Project"));
+			}
+			finally
+			{
+				System.Diagnostics.Trace.Listeners.Remove(listener);
+			}
+			Assert.Contains("Sony Vegas 5.0 was ShowWindow", trace.ToString());
+			Assert.Contains("Sent keys to dismiss popup", trace.ToString());
+		}
 	}
 }

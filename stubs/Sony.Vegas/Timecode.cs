@@ -64,6 +64,11 @@ namespace Sony.Vegas
 			return timecode;
 		}
 
+		public static Timecode FromMilliseconds(double milliseconds)
+		{
+			return new Timecode(milliseconds);
+		}
+
 		public static Timecode FromString(string text, RulerFormat format)
 		{
 			double value;
