@@ -35,6 +35,8 @@ namespace QuanoDor.SoltaDor
 		public event EventHandler QueueChanged;
 		private JobsDataSet.JobsRow lastJobRemoved;
 		private bool beginEdit = false;
+		// set while a job is taken off or moved, so its shadow copy stays.
+		private bool keepShadowCopy = false;
 
 		// watches Jobs.xml file for changes.
 		private FileSystemWatcher watcher;
@@ -232,7 +234,8 @@ namespace QuanoDor.SoltaDor
 		{
 			// Runs before the row is detached, while its Source and JobGuid can still be read to
 			// locate the copy.
-			DeleteShadowCopy((JobsDataSet.JobsRow)e.Row);
+			if(!keepShadowCopy)
+				DeleteShadowCopy((JobsDataSet.JobsRow)e.Row);
 		}
 
 		private void Jobs_RowDeleted(object sender, DataRowChangeEventArgs e)
@@ -546,7 +549,10 @@ namespace QuanoDor.SoltaDor
 					nextJob = CopyJob(j);
 					// A detached copy is kept so RestoreJob can put the job back at the front.
 					lastJobRemoved = CopyJob(j);
+					// The shadow copy stays until the job is rendered or removed.
+					keepShadowCopy = true;
 					j.Delete();
+					keepShadowCopy = false;
 				}
 				// Saves even when empty, which also raises QueueChanged.
 				SaveQueue();
@@ -563,8 +569,8 @@ namespace QuanoDor.SoltaDor
 				{
 					try
 					{
-					// Runs without BeginEdit, so the earlier Delete already removed the shadow
-					// copy; the restored job then reads its original source.
+					// The shadow copy was kept when the job was taken, so the restored job
+					// still reads it.
 					jobsDataSet.Jobs.Rows.InsertAt(lastJobRemoved, 0);
 					} 
 					catch (ConstraintException) 
@@ -614,8 +620,10 @@ namespace QuanoDor.SoltaDor
 					// Carries over the row error, which ItemArray does not copy.
 					newRow.RowError = job.RowError;
 
-					// Delete the current row. Insert new row.
+					// Delete the current row, keeping its shadow copy. Insert new row.
+					keepShadowCopy = true;
 					job.Delete();
+					keepShadowCopy = false;
 					jobsDataSet.Jobs.Rows.InsertAt(newRow, newIndex);
 					SaveQueue();
 				}
@@ -796,7 +804,7 @@ namespace QuanoDor.SoltaDor
 				newRow.IncludeMarkers = (bool)row["IncludeMarkers"];
 				newRow.StretchVideo = (bool)row["StretchVideo"];
 				if((bool)row["InsertLeader"])
-					newRow.Leader = "Sony Solid Color<Black> | "+Convert.ToString(row["LeaderLength"])+".0";
+					newRow.Leader = "Sony Solid Color<Black> | "+Convert.ToString(row["LeaderLength"])+".0 | 0";
 				else
 					newRow.Leader = "";
 				newRow.Trailer = newRow.Leader;

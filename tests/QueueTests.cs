@@ -128,7 +128,7 @@ namespace QuanoDor.SoltaDor.Tests
 			JobQueue queue = Queue();
 			queue.ShadowCopy = true;
 			queue.AddJob(Job(source, ""));
-			queue.AddJob(Job(source, ""));
+			queue.AddJob(new object[] { source, "*.avi", "Skip", Avi, "PAL DV", "Entire Project", "", "", "Blur <Light>", true, false, "" });
 			queue.AddJob(Job(InFolder("clip.avi"), ""));
 			JobsDataSet.JobsRow job = queue.GetJob(0);
 			string copy = InFolder("q/film[" + job.JobGuid + "].veg");
@@ -145,6 +145,22 @@ namespace QuanoDor.SoltaDor.Tests
 			queue.RemoveJob(job);
 			Assert.False(File.Exists(other));
 			Assert.Single(Directory.GetFiles(InFolder("q"), "*.veg"));
+
+			// Moving, taking off and putting back a job keep its copy; the render reads the copy, not
+			// the source edited after queueing, and drops it after the job.
+			copy = InFolder("q/film[" + queue.GetJob(0).JobGuid + "].veg");
+			queue.MoveJob(queue.GetJob(0), 2);
+			queue.RemoveJob(queue.GetJob(0));
+			SaveProject("film.veg", 2);
+			RenderJobs renderJobs = new RenderJobs(queue);
+			renderJobs.TestMode = true;
+			renderJobs.Start();
+			Assert.Equal(1, queue.QueueLength);
+			Assert.True(File.Exists(copy));
+			renderJobs.TestMode = false;
+			renderJobs.Start();
+			Assert.Contains("Length: 5.000", File.ReadAllText(InFolder("film.avi")));
+			Assert.False(File.Exists(copy));
 
 			JobQueue memory = new JobQueue();
 			memory.ShadowCopy = true;
@@ -172,8 +188,8 @@ namespace QuanoDor.SoltaDor.Tests
 
 		private static string Old(string source, bool leader, string guid)
 		{
-			return "<Jobs><ProjectFile>" + source + "</ProjectFile><OutputFile>*.avi</OutputFile><Renderer>R</Renderer>"
-				+ "<Template>T</Template><SelectionName>S</SelectionName><IncludeMarkers>true</IncludeMarkers>"
+			return "<Jobs><ProjectFile>" + source + "</ProjectFile><OutputFile>*.avi</OutputFile><Renderer>" + Avi + "</Renderer>"
+				+ "<Template>PAL DV</Template><SelectionName>Entire Project</SelectionName><IncludeMarkers>true</IncludeMarkers>"
 				+ "<StretchVideo>false</StretchVideo><InsertLeader>" + (leader ? "true" : "false")
 				+ "</InsertLeader><LeaderLength>5</LeaderLength><JobGuid>" + guid + "</JobGuid></Jobs>";
 		}
@@ -184,16 +200,19 @@ namespace QuanoDor.SoltaDor.Tests
 			string file = InFolder("Jobs.xml");
 			File.WriteAllText(file, "<JobsDataSet>" + Old("a.veg", false, "g1") + "</JobsDataSet>");
 			JobQueue queue = new JobQueue(file);
-			Assert.Equal(new object[] { "a.veg", "*.avi", "Replace", "R", "T", "S", "", "", "", true, false, "g1" },
+			Assert.Equal(new object[] { "a.veg", "*.avi", "Replace", Avi, "PAL DV", "Entire Project", "", "", "", true, false, "g1" },
 				queue.GetJob(0).ItemArray.Take(12));
 			string text = File.ReadAllText(file);
 			Assert.Contains("<Source>a.veg</Source>", text);
 			Assert.DoesNotContain("ProjectFile", text);
 
-			File.WriteAllText(file, "<JobsDataSet>" + Old("b.veg", true, "g2") + "</JobsDataSet>");
-			JobsDataSet.JobsRow job = new JobQueue(file).GetJob(0);
-			Assert.Equal("Sony Solid Color<Black> | 5.0", job.Leader);
-			Assert.Equal(job.Leader, new JobQueue(file).GetJob(0).Trailer);
+			// A migrated job renders with a 5 s black leader and trailer.
+			File.WriteAllText(file, "<JobsDataSet>" + Old(SaveProject("b.veg", 10), true, "g2") + "</JobsDataSet>");
+			queue = new JobQueue(file);
+			Assert.Equal(queue.GetJob(0).Leader, queue.GetJob(0).Trailer);
+			new RenderJobs(queue).Start();
+			Assert.Contains("Length: 20.000", File.ReadAllText(InFolder("b.avi")));
+			Assert.Equal(0, queue.QueueLength);
 		}
 	}
 }
