@@ -40,6 +40,8 @@ namespace QuanoDor.SoltaDor
 
 		// watches Jobs.xml file for changes.
 		private FileSystemWatcher watcher;
+		// set while watching is paused, so the change handler leaves events off.
+		private bool paused = false;
 
 		// propages FileSystemWatcher.Changed events
 		public event FileSystemEventHandler Changed;
@@ -163,10 +165,11 @@ namespace QuanoDor.SoltaDor
 			Tracer.Entering();
 			lock(SyncRoot)
 			{
+				bool watching = IsWatching;
 				if(watcher != null)
 				{
 					// Events are off during the write so the queue's own save does not come back
-					// as an external change.
+					// as an external change; afterwards they are as they were before.
 					watcher.EnableRaisingEvents = false;
 				}
 				// AcceptChanges drops deleted rows before writing, so only live jobs are saved.
@@ -175,7 +178,7 @@ namespace QuanoDor.SoltaDor
 				OnQueueChanged(EventArgs.Empty);
 				if(watcher != null)
 				{
-					watcher.EnableRaisingEvents = true;
+					watcher.EnableRaisingEvents = watching;
 				}
 			}
 			Tracer.Exiting();
@@ -326,14 +329,13 @@ namespace QuanoDor.SoltaDor
 					if(WildCardPath.HasWildCard(g))
 					{
 						// Recurse through all files and get files that match pattern.
-						string filePattern = Path.GetFileName(g);
+						string filePattern = Path.GetFileName(g.Trim());
 						// For "C:\proj\*.veg" the directory is "C:\proj" and the pattern "*.veg".
-						string directory = Path.GetDirectoryName(g);
+						string directory = Path.GetDirectoryName(g.Trim());
 						files.AddRange(FileUtilities.FindAllFileMatch(directory, filePattern, searchSubfolders));
 					}
 					else 
 					{
-						// Wildcard groups are not trimmed, only literal paths are.
 						files.Add(g.Trim());
 					}
 				}
@@ -733,6 +735,7 @@ namespace QuanoDor.SoltaDor
 				watcher.EnableRaisingEvents = false;
 				watcher.Dispose();
 				watcher = null;
+				paused = false;
 			}
 		}
 	
@@ -740,6 +743,7 @@ namespace QuanoDor.SoltaDor
 		{
 			if(watcher != null)
 			{
+				paused = true;
 				watcher.EnableRaisingEvents = false;
 			}
 		}
@@ -748,6 +752,7 @@ namespace QuanoDor.SoltaDor
 		{
 			if(watcher != null)
 			{
+				paused = false;
 				watcher.EnableRaisingEvents = true;
 			}
 		}
@@ -762,7 +767,11 @@ namespace QuanoDor.SoltaDor
 			System.Threading.Thread.Sleep(1000);
 			Tracer.WriteLine("OnChanged: Jobs File last written date: " + File.GetLastWriteTime(jobsFile));
 			OnChanged(e);
-			watcher.EnableRaisingEvents = true;
+			// Watching may have been stopped or paused meanwhile.
+			if(watcher != null && !paused)
+			{
+				watcher.EnableRaisingEvents = true;
+			}
 		}
 		protected virtual void OnChanged(FileSystemEventArgs e)
 		{

@@ -237,6 +237,7 @@ namespace QuanoDor.SoltaDor
 						detectPopupWindow.WindowChange += new WindowChangeEventHandler(detectPopupWindow_WindowChange);
 					}
 
+					dismissed = false;
 					detectPopupWindow.StartWatching();
 				}
 
@@ -260,9 +261,7 @@ namespace QuanoDor.SoltaDor
 				Tracer.WriteLine("Opened project: " + projectFile);
 				RefreshDefaults();
 
-				// The dismissed flag is set by the watcher and never reset here, so once a dialog
-				// has been dismissed, every later successful open with suppression raises
-				// DialogSuppressed again.
+				// The dismissed flag is set by the watcher during this open.
 				if (dismissed)
 				{
 					if (suppressVegasDialogs)
@@ -312,18 +311,24 @@ namespace QuanoDor.SoltaDor
 		/// <summary>
 		/// Template choice by frame rate: above 23 up to 24 selects 24p NTSC, above 29 up to 30
 		/// selects NTSC, and exactly 25 selects PAL. Any other rate, such as 50, falls back to the
-		/// first template. A template found on an earlier call is kept when none of these ranges
-		/// match.
+		/// first template. A template found on an earlier call for the same renderer is kept when
+		/// none of these ranges match.
 		/// </summary>
 		public void RefreshDefaults()
 		{
 			Tracer.Entering();
+			Renderer previousRenderer = defaultRenderer;
 			defaultRenderer = FindRenderer(CODEC_AVI);
 
 			if (defaultRenderer == null)
 			{
 				// Throws when the editor reports no renderers at all.
 				defaultRenderer = GetRenderers()[0];
+			}
+
+			if (defaultRenderer != previousRenderer)
+			{
+				defaultTemplate = null;
 			}
 
 			double frameRate = VegasInfo.Vegas.Project.Video.FrameRate;
@@ -362,7 +367,7 @@ namespace QuanoDor.SoltaDor
 			}
 			
 			// Audio defaults apply only when no unmuted video track has events. If the WAV
-			// renderer is missing, FindTemplate is passed null.
+			// renderer is missing, the video defaults stay.
 			if (firstTrackWithEvents == null)
 			{
 				foreach (Track track in VegasInfo.Vegas.Project.Tracks)
@@ -370,8 +375,12 @@ namespace QuanoDor.SoltaDor
 					if (track.MediaType == MediaType.Audio && track.Events.Count > 0 && track.Mute == false )
 					{
 						firstTrackWithEvents = track;
-						defaultRenderer = FindRenderer(CODEC_WAV);
-						defaultTemplate = FindTemplate(defaultRenderer, TEMPLATE_WAV);
+						Renderer wavRenderer = FindRenderer(CODEC_WAV);
+						if (wavRenderer != null)
+						{
+							defaultRenderer = wavRenderer;
+							defaultTemplate = FindTemplate(defaultRenderer, TEMPLATE_WAV);
+						}
 
 						Tracer.WriteLine("Audio defaults set");
 						break;

@@ -754,6 +754,11 @@ namespace QuanoDor.SoltaDor
 			}
 			catch (Exception exception) 
 			{			
+				// A render that threw leaves its progress handler, popup watcher and flag set.
+				VegasInfo.Vegas.RenderProgressUpdated -= 
+					new RenderProgressEventHandler(Vegas_RenderProgressUpdated);
+				if (detectPopupWindow != null) detectPopupWindow.StopWatching();
+				rendering = false;
 				Tracer.WriteLine("Exception: " + exception.ToString());
 				job.RowError = "Job skipped due to exception in processing. Error logged.";
 				OnRenderEvent(new RenderEventArgs(
@@ -814,7 +819,7 @@ namespace QuanoDor.SoltaDor
 				for (; start + interval < VegasInfo.Vegas.Project.Length; start += interval) 
 				{
 					selections.Add(new VegasSelection(start, interval, 
-						Convert.ToString(selections.Count - 1)));
+						Convert.ToString(selections.Count + 1)));
 				}
 				if (start < VegasInfo.Vegas.Project.Length) 
 				{

@@ -101,7 +101,10 @@ namespace QuanoDor.SoltaDor
 
             // Width follows the owning box so the popup lines up with it.
             base.OnLoad(e);
-            this.Width = popupBox.Width;
+            if (this.popupBox != null)
+            {
+                this.Width = popupBox.Width;
+            }
             Tracer.Exiting();
         }
 
@@ -221,17 +224,17 @@ namespace QuanoDor.SoltaDor
         protected override void OnActivated(EventArgs e)
         {
             Tracer.Entering();
-            // After the base call, the popup is sized to MaxDropDownItems rows plus 2 pixels. For
-            // example, 16 rows of 16 px give 258.
+            // After the base call, a popup owned by a PopupBox is sized to MaxDropDownItems rows
+            // plus 2 pixels. For example, 16 rows of 16 px give 258.
             base.OnActivated (e);
-            // size the popup to show the maximum number of drop down items.
-
-            this.Height = popupBox.MaxDropDownItems * treeView.ItemHeight + 2;
 
             // The node matching the box's current text is selected again each time the popup is
             // shown.
             if (this.popupBox != null)
             {
+                // size the popup to show the maximum number of drop down items.
+                this.Height = popupBox.MaxDropDownItems * treeView.ItemHeight + 2;
+
                 Transition t = ParseText(this.popupBox.Text);
 
                 SelectNode(t);
@@ -325,7 +328,7 @@ namespace QuanoDor.SoltaDor
         {
             // Closes only on a Fade or preset node; double-clicking a plug-in node leaves the
             // popup open.
-            if (this.treeView.SelectedNode.Text == FADE || this.treeView.SelectedNode.Parent != null)
+            if (this.treeView.SelectedNode != null && (this.treeView.SelectedNode.Text == FADE || this.treeView.SelectedNode.Parent != null))
             {
                 this.Visible = false;
             }

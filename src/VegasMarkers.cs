@@ -115,8 +115,9 @@ namespace QuanoDor.SoltaDor
 		public static void DeleteMarker(MarkerType type, string label)
 		{
 			Markers markers = GetMarkers(type);
+			// Command markers are matched by their command type name, as in FindMarker.
 			for(int i = markers.Count - 1; i >= 0; --i)
-				if(markers[i].IsValid() && markers[i].Label == label)
+				if(markers[i].IsValid() && (markers[i] is CommandMarker ? ((CommandMarker)markers[i]).CommandType.ToString() : markers[i].Label) == label)
 					markers.RemoveAt(i);
 		}
 

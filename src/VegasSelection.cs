@@ -77,7 +77,7 @@ namespace QuanoDor.SoltaDor
 
 		public VegasSelection(Vegas vegas)
 		{
-			start = vegas.Project.Ruler.StartTime;
+			start = new Timecode();
 			length = vegas.Project.Length;
 			type = VegasSelectionType.EntireProject;
 			Name = "Entire Project";

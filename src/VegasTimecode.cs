@@ -54,12 +54,12 @@ namespace QuanoDor.SoltaDor
 		public static bool operator == (VegasTimecode left,Timecode right)
 		{
 			// A null right side maps to long.MinValue so it only matches another null.
-			return left.Nanos == ((object)right != null ? new VegasTimecode(right).Nanos : long.MinValue);
+			return ((object)left != null ? left.Nanos : long.MinValue) == ((object)right != null ? new VegasTimecode(right).Nanos : long.MinValue);
 		}
 
 		public static bool operator == (Timecode left,VegasTimecode right)
 		{
-			return ((object)left != null ? new VegasTimecode(left).Nanos : long.MinValue) == right.Nanos;
+			return ((object)left != null ? new VegasTimecode(left).Nanos : long.MinValue) == ((object)right != null ? right.Nanos : long.MinValue);
 		}
 
 		public static bool operator == (VegasTimecode left,VegasTimecode right)
@@ -69,12 +69,12 @@ namespace QuanoDor.SoltaDor
 
 		public static bool operator != (VegasTimecode left,Timecode right)
 		{
-			return !(left.Nanos == ((object)right != null ? new VegasTimecode(right).Nanos : long.MinValue));
+			return !(((object)left != null ? left.Nanos : long.MinValue) == ((object)right != null ? new VegasTimecode(right).Nanos : long.MinValue));
 		}
 
 		public static bool operator != (Timecode left,VegasTimecode right)
 		{
-			return !(((object)left != null ? new VegasTimecode(left).Nanos : long.MinValue) == right.Nanos);
+			return !(((object)left != null ? new VegasTimecode(left).Nanos : long.MinValue) == ((object)right != null ? right.Nanos : long.MinValue));
 		}
 
 		public static bool operator != (VegasTimecode left,VegasTimecode right)

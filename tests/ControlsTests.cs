@@ -155,6 +155,12 @@ namespace QuanoDor.SoltaDor.Tests
 			Call(picker, "OnDeactivate", EventArgs.Empty);
 			Assert.Equal("Fade", box.Text);
 
+			TransitionPicker loose = new TransitionPicker(new TextBox());
+			Call(loose, "OnLoad", EventArgs.Empty);
+			Call(loose, "OnActivated", EventArgs.Empty);
+			Call(loose, "treeView_DoubleClick", loose.PopupTree, EventArgs.Empty);
+			Assert.Null(loose.PopupTree.SelectedNode);
+
 			TransitionPicker.Transition t = TransitionPicker.ParseText(" Wipe < Soft > ");
 			Assert.Equal("Wipe/Soft", t.PlugIn + "/" + t.Preset);
 			foreach (string text in new[] { null, "", "Wipe", "a<b<c>" })

@@ -62,6 +62,14 @@ namespace QuanoDor.SoltaDor.Tests
 			Assert.Equal("Wave (Microsoft) (*.wav)|48,000 Hz, 16 Bit, Stereo, PCM", Defaults(25));
 			Info.RefreshDefaults();
 			Assert.Same(audio, Info.FirstTrackWithEvents);
+			Vegas.Project.Tracks[0].Mute = false;
+			Vegas.Project.Video.FrameRate = 50;
+			Info.RefreshDefaults();
+			Assert.Equal("NTSC DV", Info.DefaultTemplate.Name);
+			Vegas.Project.Tracks[0].Mute = true;
+			Vegas.Renderers.RemoveAt(1);
+			Info.RefreshDefaults();
+			Assert.Equal(Avi + "|NTSC DV", Info.DefaultRenderer + "|" + Info.DefaultTemplate);
 		}
 
 		[Fact]
@@ -187,7 +195,9 @@ namespace QuanoDor.SoltaDor.Tests
 				VegasMarkers.DeleteMarker(type, Seconds(1));
 				VegasMarkers.DeleteMarker(type, c);
 				Assert.Equal(new[] { a }, lists[(int)type]);
-				VegasMarkers.CreateMarker(type, Seconds(2), "D");
+				Marker d = VegasMarkers.CreateMarker(type, Seconds(2), "D");
+				VegasMarkers.DeleteMarker(type, "A");
+				Assert.Equal(new[] { d }, lists[(int)type]);
 				VegasMarkers.RemoveAllMarkers(type);
 				Assert.Empty(lists[(int)type]);
 			}

@@ -182,8 +182,15 @@ namespace QuanoDor.SoltaDor.Tests
 			new JobQueue(queue.JobsFile).AddJob(Job("other.veg", ""));
 			for (int i = 0; i < 50 && changed == 0; i++)
 				Thread.Sleep(100);
-			queue.StopWatching();
 			Assert.True(changed >= 1);
+			int paused = 0;
+			queue.Changed += delegate { paused++; queue.PauseWatching(); };
+			new JobQueue(queue.JobsFile).AddJob(Job("third.veg", ""));
+			for (int i = 0; i < 50 && paused == 0; i++)
+				Thread.Sleep(100);
+			Thread.Sleep(200);
+			Assert.False(queue.IsWatching);
+			queue.StopWatching();
 		}
 
 		private static string Old(string source, bool leader, string guid)

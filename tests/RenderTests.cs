@@ -141,8 +141,8 @@ namespace QuanoDor.SoltaDor.Tests
 				{ "film_CDMarker-[c1] to [c2].avi", "1.000+3.000" },
 				{ "film_CommandMarker-[p1] to [p2].avi", "2.000+6.000" },
 				{ "film_Event-Sony Solid Color.avi", "0.000+50.000" },
-				{ "ti-1.avi", "0.000+20.000" },
-				{ "ti0.avi", "20.000+20.000" },
+				{ "ti1.avi", "0.000+20.000" },
+				{ "ti2.avi", "20.000+20.000" },
 				{ "tiTime Selection.avi", "40.000+10.000" } };
 			foreach (KeyValuePair<string, string> file in expected)
 				Assert.Equal(file.Key + " " + file.Value, file.Key + " " + Span(file.Key));
@@ -162,7 +162,7 @@ namespace QuanoDor.SoltaDor.Tests
 			Run(Job(source, "<n>.avi", Avi, "NTSC DV", renderJobs.GetTimeInterval(Seconds(10.5), Seconds(19.75))),
 				Job(source, "zero.avi", Avi, "NTSC DV", renderJobs.GetTimeInterval(Seconds(5), Seconds(0))));
 
-			Assert.Equal("10.500+19.750", Span("-1.avi"));
+			Assert.Equal("10.500+19.750", Span("1.avi"));
 			Assert.Equal("30.250+19.750", Span("Time Selection.avi"));
 			Assert.Equal(2, Directory.GetFiles(Folder, "*.avi").Length);
 			Assert.Equal(new[] { "No Selections found" }, Messages(RenderEventType.Error));

@@ -30,7 +30,6 @@ namespace Sony.Vegas
 	public class Ruler
 	{
 		public RulerFormat Format = RulerFormat.SecondsWithFraction;
-		public Timecode StartTime = new Timecode();
 	}
 
 	public class Tracks : Collection<Track>
