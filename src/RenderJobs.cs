@@ -754,7 +754,8 @@ namespace QuanoDor.SoltaDor
 			}
 			catch (Exception exception) 
 			{			
-				// A render that threw leaves its progress handler, popup watcher and flag set.
+				// A render that threw would otherwise leave its progress handler, popup watcher and
+				// rendering flag set.
 				VegasInfo.Vegas.RenderProgressUpdated -= 
 					new RenderProgressEventHandler(Vegas_RenderProgressUpdated);
 				if (detectPopupWindow != null) detectPopupWindow.StopWatching();
