@@ -330,8 +330,8 @@ namespace QuanoDor.SoltaDor
 				/// find the template
 				///
 				VegasTemplate vegasTemplate = VegasInfo.ProjectInfo.FindTemplate(renderPlugIn, template);
-				RenderTemplate template1 = vegasTemplate == null ? null : vegasTemplate.RenderTemplate;
-				if (template1 == null) 
+				RenderTemplate renderTemplate = vegasTemplate == null ? null : vegasTemplate.RenderTemplate;
+				if (renderTemplate == null) 
 				{
 					job.RowError = "Template '" + template + "' not found";
 					OnRenderEvent(new RenderEventArgs(
@@ -409,7 +409,7 @@ namespace QuanoDor.SoltaDor
 				/// iterate over the selections
 				/// 
 				string outputBase = output;
-				foreach (VegasSelection selection1 in selections) 
+				foreach (VegasSelection vegasSelection in selections) 
 				{
 					// Reset for each selection, so a skipped selection doesn't carry over the
 					// previous selection's status.
@@ -417,8 +417,8 @@ namespace QuanoDor.SoltaDor
 
 					/// save off the actual selection or time interval
 					///
-					Timecode selectionStart = selection1.Start;
-					Timecode selectionLength = selection1.Length;
+					Timecode selectionStart = vegasSelection.Start;
+					Timecode selectionLength = vegasSelection.Length;
 
 					/// replace the output file name. start with the selection
 					/// name and the renderer's extension
@@ -429,8 +429,8 @@ namespace QuanoDor.SoltaDor
 					///
 					if (output.IndexOf(REPLACE_AUTO) >= 0)
 					{
-						if (selection1.Type == VegasSelectionType.EntireProject
-							|| selection1.Type == VegasSelectionType.TimeSelection)
+						if (vegasSelection.Type == VegasSelectionType.EntireProject
+							|| vegasSelection.Type == VegasSelectionType.TimeSelection)
 						{
 							// The entire project and time selections get "*" plus the renderer extension
 							// with the leading "*" removed; other selection types also get "_<t>"
@@ -450,17 +450,17 @@ namespace QuanoDor.SoltaDor
 					output = output.Replace(REPLACE_SOURCE_FILE,
 						Path.GetFileNameWithoutExtension(source));
 					output = output.Replace(REPLACE_SELECTION_NAME,
-						ProjectInfo.ReplaceInvalidFileChars(selection1.Name));
+						ProjectInfo.ReplaceInvalidFileChars(vegasSelection.Name));
 					output = output.Replace(REPLACE_SELECTION_TYPE_NAME,
-						ProjectInfo.ReplaceInvalidFileChars(selection1.FullName));
+						ProjectInfo.ReplaceInvalidFileChars(vegasSelection.FullName));
 					output = output.Replace(REPLACE_SELECTION_NUMBER,
-						selection1.Index.ToString());
+						vegasSelection.Index.ToString());
 					// Substring(2) drops the "*." of the filter, so "*.wav" gives "wav" for
 					// "<ext>", while "<auto>" keeps the dot by using Substring(1).
 					output = output.Replace(REPLACE_RENDERER_EXTENSION,
 						renderPlugIn.FileExtension.Substring(2));
 					output = output.Replace(REPLACE_RENDER_TEMPLATE_NAME,
-						ProjectInfo.ReplaceInvalidFileChars(template1.Name));
+						ProjectInfo.ReplaceInvalidFileChars(renderTemplate.Name));
       
 					/// ensure we are fully qualified on this name
 					///
@@ -579,7 +579,7 @@ namespace QuanoDor.SoltaDor
 					
 					if (this.showActualJob)
 					{
-						job.Selection = selection1.ToString();
+						job.Selection = vegasSelection.ToString();
 						job.Output = output;
 						OnRenderEvent(new RenderEventArgs(
 							RenderEventType.OutputFile, "Output File", job));
@@ -648,7 +648,7 @@ namespace QuanoDor.SoltaDor
 					///
 					RenderArgs args = new RenderArgs();
 					args.OutputFile = output;
-					args.RenderTemplate = template1;
+					args.RenderTemplate = renderTemplate;
 					args.Start = selectionStart;
 					args.Length = selectionLength;
 					args.IncludeMarkers = includeMarkers;
@@ -683,7 +683,7 @@ namespace QuanoDor.SoltaDor
 								args.Length = new Timecode(1000d);
 								Tracer.WriteLine("Rendering dummy ac3 file.");
 								renderResult = VegasInfo.Vegas.Render(args);
-								args.RenderTemplate = template1;
+								args.RenderTemplate = renderTemplate;
 								args.Length = selectionLength;
 								Tracer.WriteLine("Re-rendering custom template ac3 file");
 								renderResult = VegasInfo.Vegas.Render(args);
@@ -878,7 +878,7 @@ namespace QuanoDor.SoltaDor
 			Timecode fadeLength;
 			/// the fade may not be longer than half
 			/// of the selection
-			Timecode dummyLength = 
+			Timecode maxFadeLength = 
 				Timecode.FromNanos(new VegasTimecode(length).Nanos/2);
 			bool canRestore = false;
 
@@ -889,9 +889,9 @@ namespace QuanoDor.SoltaDor
 				media = GetMedia(leader, out mediaLength, out fadeLength);
 				if (media != null) 
 				{
-					if (fadeLength > dummyLength) 
+					if (fadeLength > maxFadeLength) 
 					{
-						fadeLength = dummyLength;
+						fadeLength = maxFadeLength;
 					}
 					InsertMedia(media, mediaLength, start, fadeLength, true);
 					Tracer.WriteLine("Leader Selection Start: " + 
@@ -909,9 +909,9 @@ namespace QuanoDor.SoltaDor
 				media = GetMedia(trailer, out mediaLength, out fadeLength);
 				if (media != null) 
 				{
-					if (fadeLength > dummyLength) 
+					if (fadeLength > maxFadeLength) 
 					{
-						fadeLength = dummyLength;
+						fadeLength = maxFadeLength;
 					}
 					// The trailer is placed at the new end, which already includes any leader.
 					InsertMedia(media, mediaLength, start + length, fadeLength, false);
@@ -996,18 +996,16 @@ namespace QuanoDor.SoltaDor
 			if (path == null) return null;
 			if (preset == null) 
 			{
-				Media media1 = null;
-                media1 = new Media(path);
+				Media media = new Media(path);
                 // Length "*" leaves length null, so the media's own length is used.
-                if (media1 != null && length == null) {
-                    length = media1.Length;
+                if (media != null && length == null) {
+                    length = media.Length;
                 }
-				return media1;
+				return media;
 			}
 			else 
 			{
-				PlugInNode generator = null;
-				generator = FindGenerator(path);
+				PlugInNode generator = FindGenerator(path);
 				if (generator != null) 
 				{
 					return new Media(generator, preset);
@@ -1054,9 +1052,9 @@ namespace QuanoDor.SoltaDor
 			{
 				// In "Gen <Preset>", the trailing '>' and spaces are trimmed, and the text is
 				// split into path "Gen" and preset "Preset".
-				string[] s = chunks[0].TrimEnd('>', ' ').Split('<');
-				string path = s[0].Trim();
-				preset = s[1].Trim();
+				string[] parts = chunks[0].TrimEnd('>', ' ').Split('<');
+				string path = parts[0].Trim();
+				preset = parts[1].Trim();
 				return path;
 			}
 
@@ -1111,15 +1109,15 @@ namespace QuanoDor.SoltaDor
 		{
 			Hashtable hash = new Hashtable();
 			string[] effects = effectParms.Split('|');
-			foreach (string s in effects) 
+			foreach (string entry in effects) 
 			{
 				// Entries have the form "Plugin <Preset>" separated by '|'; entries without '<'
 				// are ignored, and a duplicate plugin name makes Hashtable.Add throw.
-				string[] s1 = s.TrimEnd('>', ' ').Split('<');
-				if (s1.Length >= 2) 
+				string[] parts = entry.TrimEnd('>', ' ').Split('<');
+				if (parts.Length >= 2) 
 				{
-					string path = s1[0].Trim();
-					string preset = s1[1].Trim();
+					string path = parts[0].Trim();
+					string preset = parts[1].Trim();
 					hash.Add(path, preset);
 				}
 			}
