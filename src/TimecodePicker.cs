@@ -880,14 +880,14 @@ namespace QuanoDor.SoltaDor
                         else if (e.Control)
                         {
                             // shift by 1 second
-                            int initialvalue = System.Convert.ToInt32(Math.Round(VegasInfo.Vegas.Project.Video.FrameRate));
-                            advanceValue = initialvalue * advanceValue;
+                            int framesPerSecond = System.Convert.ToInt32(Math.Round(VegasInfo.Vegas.Project.Video.FrameRate));
+                            advanceValue = framesPerSecond * advanceValue;
                         }
                         // A new Timecode goes through the setter, so clamping and TimecodeChanged
                         // apply. It can only go below zero when AllowNegativeValue is true.
-                        Timecode initialCore = new Timecode();
-                        initialCore.FrameCount = this.timecode.FrameCount + advanceValue;
-                        this.Timecode = initialCore;
+                        Timecode newTimecode = new Timecode();
+                        newTimecode.FrameCount = this.timecode.FrameCount + advanceValue;
+                        this.Timecode = newTimecode;
                     }
                 }
             }
@@ -930,9 +930,9 @@ namespace QuanoDor.SoltaDor
                 // px to the right is +5 frames, or +10 with Control.
                 int offset = e.X - this.initialX;
                 offset = (Control.ModifierKeys == Keys.Control) ? offset * 2 : offset;
-                Timecode initialCore = new Timecode();
-                initialCore.FrameCount = this.timecode.FrameCount + offset;
-                this.Timecode = initialCore;
+                Timecode newTimecode = new Timecode();
+                newTimecode.FrameCount = this.timecode.FrameCount + offset;
+                this.Timecode = newTimecode;
             }
             // Updated even when no button is down, so a later drag measures from the latest
             // pointer position rather than from an old press.

@@ -132,20 +132,20 @@ namespace QuanoDor.SoltaDor
 		public static VegasTimecode Quantize(Timecode timecode)
 		{
 			VegasTimecode quantize = new VegasTimecode(timecode);
-			long start1 = quantize.Nanos;
-			// Setting FrameCount snaps to the start of the current frame, giving start3.
+			long time = quantize.Nanos;
+			// Setting FrameCount snaps to the start of the current frame, giving frameStart.
 			quantize.FrameCount += 0L;
-			long start3 = quantize.Nanos;
+			long frameStart = quantize.Nanos;
 			quantize.FrameCount ++;
-			long start2 = quantize.Nanos;
+			long nextFrameStart = quantize.Nanos;
 			
 			// Half a frame; e.g. frames of 400000 units give 200000, so a time under halfway
 			// rounds down.
-			long frameDuration = (start2 - start3) / 2L;
+			long halfFrame = (nextFrameStart - frameStart) / 2L;
 			
 			// Times in the first half of their frame round to that frame start, later ones to the
 			// next.
-			if (start1 < start3 + frameDuration)
+			if (time < frameStart + halfFrame)
 				quantize.FrameCount--;
 
 			return quantize;
