@@ -76,12 +76,10 @@ namespace QuanoDor.SoltaDor
 		{
 			get 
 			{ 
-				int rows;
 				lock (SyncRoot) 
 				{ 
-					rows = jobsDataSet.Jobs.Rows.Count;
+					return jobsDataSet.Jobs.Rows.Count;
 				} 
-				return rows;
 			}
 		}
 																 	
@@ -150,7 +148,7 @@ namespace QuanoDor.SoltaDor
 		/// <summary>
 		/// Constructs an in-memory Job Queue.
 		/// </summary>
-		public JobQueue() : this((string)null)
+		public JobQueue() : this(null)
 		{
 		}
 		#endregion
@@ -378,12 +376,7 @@ namespace QuanoDor.SoltaDor
 			bool includeMarkers, bool stretchVideo, string leader, string trailer, string effects)
 		{
 			Tracer.Entering();
-			string _jobGuid; // new job guid
 			JobsDataSet.JobsRow row;
-			// A fresh guid per job keeps shadow-copy file names distinct when the same source is
-			// queued twice.
-			Guid guid = Guid.NewGuid();
-			_jobGuid = guid.ToString();
 			lock(SyncRoot)
 			{
 				row = jobsDataSet.Jobs.AddJobsRow(source,
@@ -397,7 +390,9 @@ namespace QuanoDor.SoltaDor
 					effects,
 					includeMarkers,
 					stretchVideo,
-					_jobGuid);
+					// A fresh guid per job keeps shadow-copy file names distinct when the same
+					// source is queued twice.
+					Guid.NewGuid().ToString());
 			}
 			// Copying after the row is added ties the copy name to the row's stored guid.
 			ShadowCopyFile(row);
@@ -543,17 +538,16 @@ namespace QuanoDor.SoltaDor
 			{
 				if(QueueLength > 0)
 				{
-					JobsDataSet.JobsRow j;
-					j = (JobsDataSet.JobsRow)jobsDataSet.Jobs[0]; 
+					JobsDataSet.JobsRow job = jobsDataSet.Jobs[0]; 
 
 					// Copies are taken before Delete because a deleted row's values can no longer
 					// be read.
-					nextJob = CopyJob(j);
+					nextJob = CopyJob(job);
 					// A detached copy is kept so RestoreJob can put the job back at the front.
-					lastJobRemoved = CopyJob(j);
+					lastJobRemoved = CopyJob(job);
 					// The shadow copy stays until the job is rendered or removed.
 					keepShadowCopy = true;
-					j.Delete();
+					job.Delete();
 					keepShadowCopy = false;
 				}
 				// Saves even when empty, which also raises QueueChanged.
@@ -587,9 +581,8 @@ namespace QuanoDor.SoltaDor
 
 		internal JobsDataSet.JobsRow CopyJob(JobsDataSet.JobsRow job)
 		{
-			object[] myArray = job.ItemArray;
 			JobsDataSet.JobsRow row = this.jobsDataSet.Jobs.NewJobsRow();
-			row.ItemArray = myArray;
+			row.ItemArray = job.ItemArray;
 			return row;
 		}
 
@@ -686,15 +679,10 @@ namespace QuanoDor.SoltaDor
 
 		private string GetShadowCopyPath(JobsDataSet.JobsRow row)
 		{
-			string returnValue;
 			lock(SyncRoot)
 			{
-				string _source = row.Source;
-				string _jobGuid = row.JobGuid;
-
-				returnValue = GetProjectFilePath(_source, _jobGuid);
+				return GetProjectFilePath(row.Source, row.JobGuid);
 			}
-			return returnValue;
 		}
 
 		private string GetProjectFilePath(string source, string jobGuid)

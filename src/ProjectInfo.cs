@@ -591,14 +591,14 @@ namespace QuanoDor.SoltaDor
 		{
 			// Returns the first selection whose name matches; names need not be unique across
 			// kinds.
-			object[] selections = GetSelections(SelectionOptions.All);
+			VegasSelection[] selections = GetSelections(SelectionOptions.All);
 
-			foreach (object selection in selections)
+			foreach (VegasSelection selection in selections)
 			{
-				if (((VegasSelection)selection).Name.Equals(name))
+				if (selection.Name.Equals(name))
 				{
 					Tracer.WriteLine("Found selection: " + name);
-					return (VegasSelection)selection;
+					return selection;
 				}
 			}
 			return null;
@@ -606,14 +606,14 @@ namespace QuanoDor.SoltaDor
 
 		public VegasSelection FindSelectionByToString(string name)
 		{
-			object[] selections = GetSelections(SelectionOptions.All);
+			VegasSelection[] selections = GetSelections(SelectionOptions.All);
 
-			foreach (object selection in selections)
+			foreach (VegasSelection selection in selections)
 			{
-				if (((VegasSelection)selection).ToString().Equals(name))
+				if (selection.ToString().Equals(name))
 				{
 					Tracer.WriteLine("Found selection: " + name);
-					return (VegasSelection)selection;
+					return selection;
 				}
 			}
 			return null;

@@ -235,9 +235,7 @@ namespace QuanoDor.SoltaDor
                 // size the popup to show the maximum number of drop down items.
                 this.Height = popupBox.MaxDropDownItems * treeView.ItemHeight + 2;
 
-                Transition t = ParseText(this.popupBox.Text);
-
-                SelectNode(t);
+                SelectNode(ParseText(this.popupBox.Text));
 
             }
             
