@@ -85,9 +85,9 @@ namespace QuanoDor.SoltaDor
 		{
 			// Clears the current selection so that afterwards only events using this media are
 			// selected.
-			TrackEvent[] trackEvent = VegasInfo.ProjectInfo.GetSelectedEvents();
+			TrackEvent[] selectedEvents = VegasInfo.ProjectInfo.GetSelectedEvents();
 
-			foreach(TrackEvent tempTrackEvent in trackEvent)
+			foreach(TrackEvent tempTrackEvent in selectedEvents)
 				tempTrackEvent.Selected = false;
 
 			ArrayList list = VegasInfo.ProjectInfo.FindEvents(media);
